@@ -80,10 +80,10 @@ namespace VehicleAutoCombat.Example
 
             vehicle.CanMoveFinal = true;
             Toggle().Click();
-            TickUntil(() => vehicle.pather.Moving);
-            Print($"9. toggled on: {vehicle.CurJob.def.defName} to {vehicle.CurJob.targetA.Cell}, moving {vehicle.pather.Moving}");
+            TickUntil(() => vehicle.vehiclePather.Moving);
+            Print($"9. toggled on: {vehicle.CurJob.def.defName} to {vehicle.CurJob.targetA.Cell}, moving {vehicle.vehiclePather.Moving}");
             Toggle().Click();
-            Print($"   toggled off: queued jobs {vehicle.jobs.jobQueue.Count}, moving {vehicle.pather.Moving}");
+            Print($"   toggled off: queued jobs {vehicle.jobs.jobQueue.Count}, moving {vehicle.vehiclePather.Moving}");
         }
 
         private static Thing Spawn(ThingDef def, int x, Faction faction)

@@ -12,8 +12,10 @@ namespace Vehicles
     {
         public bool CanMoveFinal { get; set; } = true;
 
-        // The pawn's own path follower, so calls through either name act on it.
-        public Pawn_PathFollower vehiclePather => this.pather;
+        // Vehicles move by vehiclePather, the follower that Pawn's code drives; their own pather is unset.
+        public new Pawn_PathFollower pather = null;
+
+        public Pawn_PathFollower vehiclePather => base.pather;
     }
 
     public class CompVehicleTurrets : ThingComp

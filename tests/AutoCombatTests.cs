@@ -52,12 +52,12 @@ namespace VehicleAutoCombat.Tests
             Assert.Equal("Auto-Combat", toggle.defaultLabel);
             toggle.Click();
             Assert.True(toggle.isActive());
-            TickUntil(() => vehicle.pather.Moving);
+            TickUntil(() => vehicle.vehiclePather.Moving);
             vehicle.jobs.jobQueue.EnqueueFirst(JobMaker.MakeJob(JobDefOf.Wait_Combat));
             toggle.Click();
             Assert.False(Comp(vehicle).isActive);
             Assert.Empty(vehicle.jobs.jobQueue);
-            Assert.False(vehicle.pather.Moving);
+            Assert.False(vehicle.vehiclePather.Moving);
 
             vehicle.CanMoveFinal = false;
             toggle = Toggle(vehicle);
@@ -100,6 +100,9 @@ namespace VehicleAutoCombat.Tests
             hostile.Position = new IntVec3(1100, 0, 0);
             Tick(330);
             Assert.True(vehicle.CurJob.targetA.Cell.DistanceToSquared(hostile.Position) <= 225);
+            int x = vehicle.Position.x;
+            Tick(1);
+            Assert.Equal(x - 1, vehicle.Position.x);
         }
 
         [Fact]
@@ -141,11 +144,11 @@ namespace VehicleAutoCombat.Tests
         {
             VehiclePawn vehicle = SpawnArena(60, 59);
             Comp(vehicle).isActive = true;
-            TickUntil(() => vehicle.pather.Moving);
+            TickUntil(() => vehicle.vehiclePather.Moving);
             vehicle.CanMoveFinal = false;
             Tick(1);
             Assert.False(Comp(vehicle).isActive);
-            Assert.False(vehicle.pather.Moving);
+            Assert.False(vehicle.vehiclePather.Moving);
         }
 
         [Fact]
