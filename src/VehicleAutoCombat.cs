@@ -195,7 +195,7 @@ namespace VehicleAutoCombat
                         // The job target is updated together with the path, so IsAdvancing
                         // compares the position against the new cell.
                         this.Vehicle.CurJob.targetA = currentDest;
-                        this.Vehicle.vehiclePather?.StartPath(currentDest, Verse.AI.PathEndMode.OnCell);
+                        this.Vehicle.vehiclePather?.StartPath(currentDest, PathEndMode.OnCell);
                     }
                 }
             }
