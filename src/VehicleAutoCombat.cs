@@ -136,10 +136,7 @@ namespace VehicleAutoCombat
                 return;
             }
 
-            Thing engagedTarget;
-            bool isEngaged = AutoCombatUtility.IsTurretEngaged(this.Vehicle, out engagedTarget);
-            
-            if (isEngaged)
+            if (AutoCombatUtility.IsTurretEngaged(this.Vehicle, out _))
             {
                 combatStanceTicks = Find.TickManager.TicksGame;
             }
