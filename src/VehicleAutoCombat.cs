@@ -334,8 +334,7 @@ namespace VehicleAutoCombat
             if (closest != null)
             {
                 // 返回目标附近 15 格内可站立且可到达的位置
-                IntVec3 dest = CellFinder.RandomClosewalkCellNear(closest.Position, vp.Map, 15, c => c.Standable(vp.Map) && vp.CanReach(c, PathEndMode.OnCell, Danger.Deadly, false));
-                return dest;
+                return CellFinder.RandomClosewalkCellNear(closest.Position, vp.Map, 15, c => c.Standable(vp.Map) && vp.CanReach(c, PathEndMode.OnCell, Danger.Deadly, false));
             }
 
             return IntVec3.Invalid;
